@@ -38,7 +38,8 @@ namespace UnityEngine
         // Start, Update, coroutines, triggers, Destroy, then the clock: what is made during a frame first runs in the next.
         public static void Frame()
         {
-            List<MonoBehaviour> behaviours = objects.Where(o => o.activeInHierarchy).SelectMany(o => o.GetComponents<MonoBehaviour>()).ToList();
+            List<GameObject> live = objects.Where(o => o.activeInHierarchy).ToList();
+            List<MonoBehaviour> behaviours = live.SelectMany(o => o.GetComponents<MonoBehaviour>()).ToList();
             foreach (MonoBehaviour behaviour in behaviours.Where(b => !b.started))
             {
                 behaviour.started = true;
@@ -53,7 +54,7 @@ namespace UnityEngine
                 coroutines.Remove(coroutine);
                 Resume(coroutine);
             }
-            List<Collider> colliders = objects.Where(o => o.activeInHierarchy).SelectMany(o => o.GetComponents<Collider>()).ToList();
+            List<Collider> colliders = live.Where(o => o.activeInHierarchy).SelectMany(o => o.GetComponents<Collider>()).ToList();
             var overlapping = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < colliders.Count; i++)
             {
