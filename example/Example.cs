@@ -22,7 +22,7 @@ public class Example
         }
         scene.TaskPrefab.transform.GetChild(1).gameObject.AddComponent<Renderer>().material = new Material { color = Color.green };
         scene.TaskPrefab.transform.GetChild(6).gameObject.AddComponent<TextMeshPro>();
-        Engine.Prefab(scene.TaskPrefab);
+        Engine.Prefab(scene.TaskPrefab); // again: the parts made since are in the scene until then
 
         GameObject server = Prefab<ServerScript>("Server", 1.5f);
         server.AddComponent<Renderer>();
