@@ -247,6 +247,7 @@ public class LineTests
         QueueScript small = Find<QueueScript>("Queue_4.1"), large = Find<QueueScript>("Queue_4.2");
         GameObject waiting = NewTask(line, large.endPoint);
         large.EnqueueTask(waiting);
+        Engine.Frame();
         var room = Find<WaitingRoomScript>("WR_3");
         Vector3 inRoom = room.transform.position - new Vector3(0, 0.125f, 0);
         GameObject a = NewTask(line, inRoom), b = NewTask(line, inRoom), c = NewTask(line, inRoom);
@@ -258,6 +259,12 @@ public class LineTests
         Assert.Equal(new[] { a }, small.Tasks);
         Assert.Equal(new[] { waiting, b }, large.Tasks);
         Assert.Equal(new[] { c }, room.Tasks);
+
+        // Picking anew, as after a dispatch, the freed level serves the oldest head, here in its later queue.
+        Find<Level>("Level_4").lowestTimeInboundQueue = null;
+        Find<ServerScript>("Server_4.1").Status = Status.Ready;
+        Engine.Frame();
+        Assert.DoesNotContain(waiting, large.Tasks);
     }
 
     [Fact]

@@ -52,11 +52,7 @@ public class Level : MonoBehaviour
                     if (currentTime <= minTime) {
                         minTime = currentTime;
                         lowestTimeInboundQueue = queueInst;
-                        break;
                     }
-                }
-                else {
-                    lowestTimeInboundQueue = null;
                 }
             }
         }
