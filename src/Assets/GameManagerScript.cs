@@ -46,7 +46,7 @@ public class GameManagerScript : MonoBehaviour
     private float[] generateZPositions(float gap, int num)
     {
         float factorForZ = - (gap * num) / 2;
-        float gapBetweenXPoints = (- factorForZ - factorForZ)/(num - 1);
+        float gapBetweenZPoints = (- factorForZ - factorForZ)/(num - 1);
         float[] zValues = new float[num];
         if (num == 1)
         {
@@ -55,7 +55,7 @@ public class GameManagerScript : MonoBehaviour
         }
         for (int i = 0; i < num; i++) 
         {
-            zValues[i] = factorForZ + i * gapBetweenXPoints;
+            zValues[i] = factorForZ + i * gapBetweenZPoints;
         }
         return zValues;
     }
@@ -71,7 +71,7 @@ public class GameManagerScript : MonoBehaviour
         float xAxis = startingXAxis;
         int numLevels = jsonLevelsList.levels.Length;
         float[] zPos;
-        int var;
+        int serverCount;
 
         for (int i=0; i<numLevels; i++) 
         {
@@ -99,10 +99,10 @@ public class GameManagerScript : MonoBehaviour
                 queues.Add(queueInstance);
             }
             xAxis = xAxis + 5;
-            var = (currLevelClass).servers.Length;
-            zPos = generateZPositions(5f, var);
+            serverCount = currLevelClass.servers.Length;
+            zPos = generateZPositions(5f, serverCount);
             List<GameObject> serversList = new List<GameObject>();
-            for (int j=0; j<var; j++)
+            for (int j=0; j<serverCount; j++)
             {
                 GameObject serverInstance = Instantiate(serverPrefab, new Vector3(xAxis, 1.25f, zPos[j]), Quaternion.identity);
                 serverInstance
