@@ -65,7 +65,7 @@ public class GameManagerScript : MonoBehaviour
         managerCanvas.SetActive(false);
         loadingCanvas.SetActive(true);
 
-        GameObject rejectHighway = Instantiate(rejectHighwayPrefab, new Vector3(-30,0,-15), Quaternion.identity);
+        GameObject rejectHighway = Instantiate(rejectHighwayPrefab, new Vector3(startingXAxis,0,-15), Quaternion.identity);
         rejectHighway.GetComponent<RejectTaskScript>().SetHighway();
         jsonLevelsList = JsonUtility.FromJson<LevelList>(jsonString);
         float xAxis = startingXAxis;
