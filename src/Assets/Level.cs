@@ -57,8 +57,7 @@ public class Level : MonoBehaviour
             }
         }
         if (nonServingServer != null && lowestTimeInboundQueue != null) {
-            GameObject temp = lowestTimeInboundQueue.GetComponent<QueueScript>().DequeueTask();
-            nonServingServer.GetComponent<ServerScript>().process_task(temp);
+            nonServingServer.GetComponent<ServerScript>().process_task(lowestTimeInboundQueue.GetComponent<QueueScript>().DequeueTask());
             nonServingServer = null;
             lowestTimeInboundQueue = null;
         }

@@ -77,8 +77,7 @@ public class QueueScript : MonoBehaviour
             Debug.Log("List is empty.");
             return null;
         }
-        TaskTimePair taskPair = taskList[0];
-        return taskPair;
+        return taskList[0];
     }
 
     // Update is called once per frame
